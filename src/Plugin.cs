@@ -64,6 +64,7 @@ namespace TelmeVex.Tarn
                 new AcceptableValueRange<float>(0f, 10f)));
             ConfigSync.Init(Config, DepthScale, SoundVolume, BuildRange, BudgetMs, ClearLakeBeds, LakeBedShore);
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            TarnCommand.Register();
             Log.LogInfo($"Tarn {Version} (prototype) loaded");
         }
 
