@@ -32,7 +32,8 @@ public static class Game
         _root.AddComponent<ZoneSystem>();
         _root.AddComponent<MessageHud>();
         _root.AddComponent<Console>();
-        _root.AddComponent<AudioMan>();
+        // The game's sounds outlive its worlds.
+        if (AudioMan.instance == null) new GameObject("_AudioMan").AddComponent<AudioMan>();
         if (dedicated) return;
         _root.AddComponent<Minimap>();
         _player = new GameObject("Player");
