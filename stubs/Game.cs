@@ -16,25 +16,45 @@ public static class Game
     public static string SaveFolder = ".";
     private static GameObject _root, _player;
 
-    /// <summary>A world on this machine: the server of its session. A dedicated server has no player,
-    /// no camera and no graphics device.</summary>
-    public static void StartWorld(string world, bool dedicated = false)
+    /// <summary>A world on this machine, the server of its session: listening on the loopback address at port where
+    /// that is above 0, with these players' names as its admins. A dedicated server has no player, no camera and
+    /// no graphics device.</summary>
+    public static void StartWorld(string world, bool dedicated = false, int port = 0, IEnumerable<string> admins = null)
+    {
+        ZNet net = NewSession(true, dedicated);
+        net.m_worldName = world;
+        if (admins != null) net.m_adminList.AddRange(admins);
+        if (port > 0) net.Listen(port);
+        MakeWorld();
+    }
+
+    /// <summary>A player joining the server at host:port under its name; the world follows once the server has
+    /// answered with its name.</summary>
+    public static void Connect(string host, int port, string name) => NewSession(false, false).Connect(host, port, name);
+
+    private static ZNet NewSession(bool server, bool dedicated)
     {
         LeaveWorld();
         SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+        _root = new GameObject("_GameMain");
+        ZNet net = _root.AddComponent<ZNet>();
+        net.m_isServer = server;
+        net.m_dedicated = dedicated;
+        return net;
+    }
+
+    /// <summary>The world's own objects, once its name is known; a new session of routed calls with it.</summary>
+    internal static void MakeWorld()
+    {
         WorldGenerator.instance = new WorldGenerator();
         ZDOMan.instance = new ZDOMan();
         ZRoutedRpc.instance = new ZRoutedRpc();
-        _root = new GameObject("_GameMain");
-        ZNet net = _root.AddComponent<ZNet>();
-        net.m_worldName = world;
-        net.m_dedicated = dedicated;
         _root.AddComponent<ZoneSystem>();
         _root.AddComponent<MessageHud>();
         _root.AddComponent<Console>();
         // The game's sounds outlive its worlds.
         if (AudioMan.instance == null) new GameObject("_AudioMan").AddComponent<AudioMan>();
-        if (dedicated) return;
+        if (ZNet.instance.IsDedicated()) return;
         _root.AddComponent<Minimap>();
         _player = new GameObject("Player");
         Player.m_localPlayer = _player.AddComponent<Player>();
@@ -43,6 +63,7 @@ public static class Game
 
     public static void LeaveWorld()
     {
+        ZNet.instance?.Close();
         if (_root) UnityEngine.Object.Destroy(_root);
         if (_player) UnityEngine.Object.Destroy(_player);
         _root = _player = null;

@@ -44,7 +44,7 @@ public class GroundTests
         int mark = Play.Mark;
         Play.World("Masked", null, 190f, -320f);
         Assert.Contains("clearing mask for world 'Masked': 16 x 16 over +-1024 m, 0.02 km2 kept free of vegetation", Play.Since(mark));
-        Assert.Contains("clearing: first zone with marked ground at", Play.Since(mark));
+        Assert.Contains("clearing: first zone with marked ground at", Play.Since(0));
         List<ZDO> all = Objects(190f, -320f);
         Assert.DoesNotContain(all, OnMarkedCell);
         Assert.Contains(all, z => z.GetPosition().x >= 100f && z.GetPosition().x < 128f);

@@ -30,7 +30,7 @@ public static class Play
     {
         Directory.CreateDirectory(Path.Combine(ConfigDir, "Tarn"));
         if (lakes != null) File.WriteAllText(TarnFile(name, ".txt"), lakes);
-        Host.StartWorld(name);
+        Game.StartWorld(name);
         Goto(x, z);
         Frames(3);
     }
