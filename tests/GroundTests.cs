@@ -87,6 +87,8 @@ public class GroundTests
         ZDO built = Objects(0f, 0f).First(z => WorldGenerator.instance.GetHeight(z.GetPosition().x, z.GetPosition().z) < 50f);
         built.Set(ZDOVars.s_creator, 42L);
 
+        Play.Type("tarn clearbeds lake1");
+        Assert.StartsWith("tarn clearbeds: busy with 'lake1'", Play.Type("tarn clearbeds all"));
         string counted = Play.Answer("tarn clearbeds lake1", "stand on the bed(s)");
         Match m = Regex.Match(counted, @"tarn clearbeds lake1: (\d+) object\(s\) stand on the bed\(s\): (\w+ x\d+, ){4}\w+ x\d+");
         Assert.True(m.Success, counted);

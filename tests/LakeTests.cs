@@ -143,4 +143,16 @@ public class LakeTests
         Assert.Equal(100f, slope.SpillHeight);
         Assert.Equal(0, slope.WetCells);
     }
+
+    [Fact]
+    public void Rectangles_CoverEveryWetCellOnce_AndNoDryOne()
+    {
+        var random = new System.Random(3);
+        bool[] mask = Enumerable.Range(0, 23 * 17).Select(_ => random.Next(3) > 0).ToArray();
+        var count = new int[mask.Length];
+        foreach (RectInt r in LakeBuilder.Rectangles(mask, 23, 17))
+            for (int j = r.yMin; j < r.yMax; j++)
+                for (int i = r.xMin; i < r.xMax; i++) count[j * 23 + i]++;
+        Assert.Equal(mask.Select(w => w ? 1 : 0), count);
+    }
 }

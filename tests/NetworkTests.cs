@@ -98,4 +98,35 @@ public class NetworkTests
         }
         Assert.True(Wait(() => ZNet.instance == null));
     }
+
+    [Fact]
+    public void Client_GivesUpAfterFifteenAsks_WhenTheServerNeverAnswers()
+    {
+        var mute = new TcpListener(IPAddress.Loopback, 0);
+        mute.Start();
+        try
+        {
+            Game.Connect("localhost", ((IPEndPoint)mute.LocalEndpoint).Port, "carol");
+            using (TcpClient c = mute.AcceptTcpClient())
+            {
+                // The server's welcome and nothing more: its uid and the world's name.
+                var welcome = new ZPackage();
+                welcome.Write(1);
+                welcome.Write(7L);
+                welcome.Write("Mute");
+                c.GetStream().Write(BitConverter.GetBytes(welcome.Size()).Concat(welcome.GetArray()).ToArray());
+                int mark = Play.Mark;
+                Assert.True(Wait(() => ZoneSystem.instance != null));
+                Play.Frames(500);
+                Assert.False(LakeSync.GaveUp || ClearSync.GaveUp);
+                Assert.True(Clearing.WaitingForServer);
+                Play.Frames(200);
+                Assert.True(LakeSync.GaveUp && ClearSync.GaveUp);
+                Assert.False(Clearing.WaitingForServer);
+                Assert.Contains("lake sync: the server never sent its lakes", Play.Since(mark));
+                Assert.Contains("clear sync: the server never sent its clearing mask", Play.Since(mark));
+            }
+        }
+        finally { mute.Stop(); }
+    }
 }
