@@ -190,9 +190,17 @@ public sealed class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         _instance = this;
+        // Prefabs are kept with the world, out of the scene.
+        var prefabs = new GameObject("_Prefabs");
+        prefabs.SetActive(false);
+        prefabs.transform.parent = transform;
         foreach (string kind in new[] { "Beech", "Pine", "Rock", "Bush", "Pickable_Branch" })
+        {
             m_vegetation.Add(new ZoneVegetation { m_prefab = new GameObject(kind) });
+            m_vegetation.Last().m_prefab.transform.parent = prefabs.transform;
+        }
         m_zonePrefab = MakeZonePrefab();
+        m_zonePrefab.transform.parent = prefabs.transform;
     }
 
     /// <summary>The zone prefab: its heightmap, its water volume (a trigger box, surface 30 m up) and beside it
@@ -200,7 +208,6 @@ public sealed class ZoneSystem : MonoBehaviour
     private GameObject MakeZonePrefab()
     {
         var root = new GameObject("_Zone");
-        root.SetActive(false);
         new GameObject("Terrain").AddComponent<Heightmap>().transform.parent = root.transform;
         var water = new GameObject("WaterVolume") { layer = 4 };
         water.transform.parent = root.transform;

@@ -66,6 +66,7 @@ public class LakeTests
         Play.Goto(-850f, 0f);
         Assert.StartsWith("this hollow drains to the sea: it spills at 30.5 m, the sea is 30.0 m", Play.Type("tarn here"));
         Assert.Equal("usage: tarn here [radius] [margin]", Play.Type("tarn here wide"));
+        Assert.StartsWith("usage: tarn here [radius] [margin] | at X Z RADIUS MARGIN | list [max]", Play.Type("tarn"));
         Assert.Single(Plugin.LakeList);
     }
 
