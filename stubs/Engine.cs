@@ -50,8 +50,6 @@ namespace UnityEngine
             Components.Add(transform);
         }
 
-        public GameObject gameObject => this;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -240,7 +238,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material material;
         internal override Component Clone()
         {
@@ -323,8 +320,7 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public float length { get; }
-        public AudioClip(string name, float length) { this.name = name; this.length = length; }
+        public AudioClip(string name) { this.name = name; }
     }
 
     public sealed class AudioSource : Behaviour
@@ -350,7 +346,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
     }
 
     public static class LayerMask
@@ -371,9 +366,7 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
-        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
@@ -396,7 +389,6 @@ namespace UnityEngine
             Quaternion r = q * new Quaternion(v.x, v.y, v.z, 0) * Inverse(q);
             return new Vector3(r.x, r.y, r.z);
         }
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00}, {3:0.00})", x, y, z, w);
     }
 
     public struct Vector2Int : IEquatable<Vector2Int>
@@ -454,7 +446,6 @@ namespace UnityEngine
         public static void RunFrame(float dt)
         {
             Time.deltaTime = dt;
-            Time.time += dt;
             Live.RemoveAll(c => !c);
             foreach (MonoBehaviour b in Unstarted.ToList())
             {

@@ -414,7 +414,7 @@ public sealed class MessageHud : MonoBehaviour
 {
     private static MessageHud _instance;
     public static MessageHud instance => _instance ? _instance : null;
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
     private void Awake() => _instance = this;
     public void ShowMessage(MessageType type, string text) => System.Console.WriteLine($"[hud {type}] {text}");
 }
@@ -424,7 +424,7 @@ public sealed class AudioMan : MonoBehaviour
 {
     private static AudioMan _instance;
     public static AudioMan instance => _instance ? _instance : null;
-    public AudioClip m_oceanLoop = new AudioClip("ocean loop (blank placeholder)", 10f);
+    public AudioClip m_oceanLoop = new AudioClip("ocean loop (blank placeholder)");
     private void Awake() => _instance = this;
 }
 
