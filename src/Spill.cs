@@ -76,7 +76,7 @@ namespace TelmeVex.Tarn
                 int c = st.Pop();
                 int ci = c % n, cj = c / n;
                 float cx = x + (ci - k) * step, cz = z + (cj - k) * step;
-                if (r.WetCells++ == 0) { r.MinX = r.MaxX = cx; r.MinZ = r.MaxZ = cz; }
+                r.WetCells++;
                 r.MinX = Math.Min(r.MinX, cx); r.MaxX = Math.Max(r.MaxX, cx);
                 r.MinZ = Math.Min(r.MinZ, cz); r.MaxZ = Math.Max(r.MaxZ, cz);
                 lowest = Math.Min(lowest, h[c]);

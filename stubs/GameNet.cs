@@ -173,8 +173,6 @@ public sealed class ZNet : MonoBehaviour
         return p;
     }
 
-    internal void Send(ZNetPeer peer, ZPackage message) => peer.m_socket.Send(message);
-
     /// <summary>A console line for the server to run, where the sender's name is on its admin list.</summary>
     public void RemoteCommand(string line)
     {
@@ -209,7 +207,7 @@ public sealed class ZNet : MonoBehaviour
                 long uid = p.ReadLong();
                 peer = new ZNetPeer { m_uid = uid, m_socket = new ZSocket(from.Client, p.ReadString()) };
                 _peers.Add(peer);
-                Send(peer, Message(Msg.Welcome, ZDOMan.GetSessionID(), m_worldName));
+                peer.m_socket.Send(Message(Msg.Welcome, ZDOMan.GetSessionID(), m_worldName));
                 Log($"player '{peer.m_socket.GetHostName()}' joined as peer {uid}");
                 break;
             case Msg.Welcome when !m_isServer:
@@ -283,7 +281,7 @@ public sealed class ZRoutedRpc
         {
             ZPackage m = ZNet.Message(ZNet.Msg.Rpc, sender, target, method, payload);
             foreach (ZNetPeer peer in net.GetPeers())
-                if (peer != from && (target == 0L || target == peer.m_uid || !net.IsServer())) net.Send(peer, m);
+                if (peer != from && (target == 0L || target == peer.m_uid || !net.IsServer())) peer.m_socket.Send(m);
         }
         if ((target == 0L || target == me) && _handlers.TryGetValue(method, out Action<long, ZPackage> h)) h(sender, new ZPackage(payload));
     }
