@@ -68,10 +68,10 @@ namespace TelmeVex.Tarn
             }
             if (_job == null) { return; }
             // Any exception ends the run, and the failure is answered to whoever asked.
+            var j = _job;
             try { Advance(budgetMs); }
             catch (Exception e)
             {
-                var j = _job;
                 _job = null;
                 Reply(j.Requester, "tarn clearbeds " + j.Target + ": failed (" + e.Message + "); nothing more was removed");
                 Plugin.Log.LogError("clearbeds: " + e);

@@ -64,12 +64,12 @@ namespace TelmeVex.Tarn
                     seen.Add(idx); st.Push(idx);
                 };
                 // The point may not be water on the map either.
-                int si = Mathf.Clamp(col(lake.Z), i0, i1), sj2 = Mathf.Clamp(col(lake.X), j0, j1);
+                int ci = Mathf.Clamp(col(lake.Z), i0, i1), cj = Mathf.Clamp(col(lake.X), j0, j1), si = ci, sj2 = cj;
                 float best = float.MaxValue;
                 for (int dj = -2; dj <= 2; dj++)
                     for (int di = -2; di <= 2; di++)
                     {
-                        int i = si + dj, j = sj2 + di;
+                        int i = ci + dj, j = cj + di;
                         if (i < i0 || i > i1 || j < j0 || j > j1) continue;
                         float v = h[i * size + j].r;
                         if (v < best) { best = v; si = i; sj2 = j; }

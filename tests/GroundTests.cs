@@ -105,7 +105,8 @@ public class GroundTests
     public void Map_LakesArePaintedAfterTheMapIsMadeOrLoaded_AndADryLakeIsLeftOut()
     {
         string map = Path.Combine(Play.Root, "worlds", "Mapped.map");
-        string lakes = Play.LakeA + "\n" + Play.LakeB + "\ndry;150;150;40;140;140;160;160;1\n";
+        // lake2's point lies off its deepest part, which the map still finds near it.
+        string lakes = Play.LakeA + "\nlake2;980;180;68.9;942;144;1054;256;8.909\ndry;150;150;40;140;140;160;160;1\n";
         int mark = Play.Mark;
         Play.World("Mapped", lakes, -500f, 500f);
         Match m = Regex.Match(Play.Since(mark), @"map: 2 lake\(s\) drawn as water, (\d+) pixel\(s\) of 16 m");
