@@ -54,7 +54,7 @@ namespace TelmeVex.Tarn
             {
                 try
                 {
-                    rpc.Register(RequestRpc, (Action<long>)RPC_Request);
+                    rpc.Register(RequestRpc, RPC_Request);
                     rpc.Register<ZPackage>(ChunkRpc, RPC_Chunk);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("clear sync: register failed: " + e.Message); }
@@ -90,7 +90,7 @@ namespace TelmeVex.Tarn
             var p = new ZPackage();
             p.Write(Protocol);
             // Read and ignored by the client.
-            p.Write("0.4.2");
+            p.Write(Plugin.Version);
             p.Write(world);
             p.Write(n);
             p.Write(extent);

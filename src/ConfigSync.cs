@@ -106,7 +106,7 @@ namespace TelmeVex.Tarn {
         static ZPackage Pack() {
             var pkg = new ZPackage();
             pkg.Write(Protocol);     // so a client on a different config format says so in its log instead of reading garbage
-            pkg.Write("0.4.2");
+            pkg.Write(Plugin.Version);
             // The count, then section, key and value for each entry: RPC_Config reads them back in
             // this order.
             pkg.Write(_entries.Count);
