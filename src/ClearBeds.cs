@@ -1,4 +1,3 @@
-using BepInEx;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

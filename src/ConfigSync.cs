@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using BepInEx.Configuration; using UnityEngine;
+using System; using System.Collections.Generic; using System.IO; using BepInEx.Configuration;
 namespace TelmeVex.Tarn {
     /// The server's Tarn settings are the only ones that count. A client's own .cfg values are used only until the
     /// server has answered. When the server's own settings change - its file is checked every few seconds and

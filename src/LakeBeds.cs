@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using UnityEngine;
+using System.Collections.Generic; using System.Diagnostics; using UnityEngine;
 namespace TelmeVex.Tarn {
     /// Lake beds: each lake's wet extent is worked out ahead of time, nearest the players first and within a set
     /// range, a little each frame. Zone generation then gets clearing areas over the wet cells near each chunk.

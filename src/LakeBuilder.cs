@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using System.Linq; using HarmonyLib; using UnityEngine;
+using System.Collections.Generic; using System.Diagnostics; using UnityEngine;
 namespace TelmeVex.Tarn {
     /// <summary>
     /// One lake being made, a little each frame. First its shape is sampled and flooded. Then copies of the zone
