@@ -173,13 +173,13 @@ namespace TelmeVex.Tarn
             var r1 = Mathf.Min(_n - 1, Mathf.FloorToInt((_extent - (centre.z - reach)) / cell));
             // 5 m cells get a 2.75 m radius, so the circles of neighbouring cells overlap by half
             // a metre.
-            var rp = cell * 0.5f + 0.25f;
+            var radius = cell * 0.5f + 0.25f;
             for (var r = r0; r <= r1; r++)
             {
                 for (var c = c0; c <= c1; c++)
                 {
                     if (!At(r, c)) { continue; }
-                    var a = NewArea(new Vector3((c + 0.5f) * cell - _extent, 0, _extent - (r + 0.5f) * cell), rp);
+                    var a = NewArea(new Vector3((c + 0.5f) * cell - _extent, 0, _extent - (r + 0.5f) * cell), radius);
                     // Without the constructor, whatever was built so far is returned.
                     if (a == null) { return list; }
                     list.Add(a);

@@ -7,7 +7,7 @@ namespace TelmeVex.Tarn {
         /// The margin around wet cells: with LakeBedShore 3, Pad is 5 m.
         /// </summary>
         internal static float Pad => 2f + LakeSync.LakeBedShore;
-        const float Step = 4f;                       // world metres per sampled cell
+        const float Step = LakeShape.Step;           // world metres per sampled cell
         const float Reach = 32f;                     // how far around the chunk's centre the lakes are looked at
         const float SlowMs = 20f;
         const float WarmRange = 640f;                // only lakes this close to a player or a peer are made ready ahead
@@ -72,7 +72,7 @@ namespace TelmeVex.Tarn {
             var pad = Pad;
             foreach (var rt in Plugin.LakeList) {
                 var l = rt.L;
-                var box = 12f + pad;
+                var box = LakeShape.Edge + pad;
                 // Skips lakes whose bounds, widened by 12 m + Pad, miss the 64 m square around c.
                 if (c.x + Reach < l.MinX - box || c.x - Reach > l.MaxX + box ||
                     c.z + Reach < l.MinZ - box || c.z - Reach > l.MaxZ + box) continue;
@@ -125,12 +125,12 @@ namespace TelmeVex.Tarn {
             var r = side / 2f;                       // a square's half side
             var along = lx >= lz;
             var a0 = along ? xa : za; var a1 = along ? xb : zb;
-            var c2 = along ? (za + zb) / 2f : (xa + xb) / 2f;
+            var centre = along ? (za + zb) / 2f : (xa + xb) / 2f;
             var n = 0;
             // Advances by side, so it ends only when side > 0.
             for (var a = a0 + r; ; a += side) {
                 var ac = Mathf.Min(a, a1 - r);     // the last square is set to end at the box's own end
-                var area = Clearing.NewArea(along ? new Vector3(ac, 0f, c2) : new Vector3(c2, 0f, ac), r);
+                var area = Clearing.NewArea(along ? new Vector3(ac, 0f, centre) : new Vector3(centre, 0f, ac), r);
                 if (area == null) return -1;
                 into.Add(area);
                 n++;

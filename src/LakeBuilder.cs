@@ -7,9 +7,9 @@ namespace TelmeVex.Tarn {
     /// </summary>
     internal sealed class LakeBuilder {
         /// <summary>
-        /// Box edges lie half of this from cell centres, and the logged area is WetCells × Step_².
+        /// Box edges lie half of this from cell centres, and the logged area is WetCells × CellSize².
         /// </summary>
-        const float Step_ = 4f;                                 // world metres per solid grid cell
+        const float CellSize = LakeShape.Step;                  // world metres per solid grid cell
         /// <summary>
         /// Tile t spans 64t − 32 to 64t + 32.
         /// </summary>
@@ -131,11 +131,11 @@ namespace TelmeVex.Tarn {
             Rt.Owned.Add(ss);
 
             // Keep only the surface triangles that touch the mask.
-            var arrMf = ss.GetComponent<MeshFilter>();
-            var arrMr = ss.GetComponent<MeshRenderer>();
-            if (arrMf != null && arrMf.sharedMesh != null) {
+            var mf = ss.GetComponent<MeshFilter>();
+            var mr = ss.GetComponent<MeshRenderer>();
+            if (mf != null && mf.sharedMesh != null) {
                 // A copy, so trimming leaves the shared template mesh as it was.
-                var mesh = UnityEngine.Object.Instantiate(arrMf.sharedMesh);
+                var mesh = UnityEngine.Object.Instantiate(mf.sharedMesh);
                 mesh.name = ss.name;
                 var v = mesh.vertices;
                 var keep = new bool[v.Length];
@@ -155,10 +155,10 @@ namespace TelmeVex.Tarn {
                 // Tracked in Owned even when this tile is destroyed just below.
                 Rt.Owned.Add(mesh);
                 if (total == 0) { UnityEngine.Object.Destroy(ss); UnityEngine.Object.Destroy(o); return; }   // this square holds no water of the mask
-                arrMf.sharedMesh = mesh;
+                mf.sharedMesh = mesh;
             }
 
-            wv.m_waterSurface = arrMr;
+            wv.m_waterSurface = mr;
             wv.m_heightmap = null;
             wv.m_forceDepth = -1f;
             wv.m_useGlobalWind = true;
@@ -168,7 +168,7 @@ namespace TelmeVex.Tarn {
             var depth = new float[4] { Mathf.Max(0f, Level - Plugin.GroundHeight(x0 - d, z0 + d)), Mathf.Max(0f, Level - Plugin.GroundHeight(x0 + d, z0 + d)), Mathf.Max(0f, Level - Plugin.GroundHeight(x0 + d, z0 - d)), Mathf.Max(0f, Level - Plugin.GroundHeight(x0 - d, z0 - d)) };
             Plugin.Tiles[wv] = new Plugin.Tile { Volume = wv, Depth = depth, Centre = new Vector3(x0, Level, z0), Visual = true };
             // The first drawn surface becomes every box's m_waterSurface.
-            if (_anySurface == null) _anySurface = arrMr;
+            if (_anySurface == null) _anySurface = mr;
             Rt.VisualTiles++;
         }
 
@@ -176,26 +176,26 @@ namespace TelmeVex.Tarn {
         /// 10 m over the lake's level, with the rectangle's mean depth.</summary>
         private void BuildBox(RectInt r) {
             // With 4 m cells, three cells whose centres are at 100, 104 and 108 span 98 to 110.
-            var x0 = Cx(r.xMin) - Step_ / 2f; var x1 = Cx(r.xMax - 1) + Step_ / 2f;
-            var z0 = Cz(r.yMin) - Step_ / 2f; var z1 = Cz(r.yMax - 1) + Step_ / 2f;
-            float level = Level, depthSum = 0f; var n = 0;
+            var x0 = Cx(r.xMin) - CellSize / 2f; var x1 = Cx(r.xMax - 1) + CellSize / 2f;
+            var z0 = Cz(r.yMin) - CellSize / 2f; var z1 = Cz(r.yMax - 1) + CellSize / 2f;
+            float lowest = Level, depthSum = 0f; var n = 0;
             for (var j = r.yMin; j < r.yMax; j++)
                 for (var i = r.xMin; i < r.xMax; i++) {
                     var h = _s.H[j * _s.Nx + i];
-                    level = Mathf.Min(level, h); depthSum += Mathf.Max(0f, Level - h); n++;
+                    lowest = Mathf.Min(lowest, h); depthSum += Mathf.Max(0f, Level - h); n++;
                 }
             // If the lowest floor is 40 and Level is 50, the box runs from 36 to 60: 24 m tall,
             // centred 2 m below the object.
-            var boxBottom = level - 4f;
-            var nh = Level + 10f;
+            var boxBottom = lowest - 4f;
+            var boxTop = Level + 10f;
             var o = new GameObject($"Tarn_{Rt.L.Name}_box{_boxIdx}");
             o.SetActive(false);     // inactive while its components are set up
             o.layer = _layerVolume;
             o.transform.position = new Vector3((x0 + x1) / 2f, Level, (z0 + z1) / 2f);
             var c = o.AddComponent<BoxCollider>();
             c.isTrigger = true;
-            c.size = new Vector3(x1 - x0, nh - boxBottom, z1 - z0);
-            c.center = new Vector3(0f, (nh + boxBottom) / 2f - Level, 0f);
+            c.size = new Vector3(x1 - x0, boxTop - boxBottom, z1 - z0);
+            c.center = new Vector3(0f, (boxTop + boxBottom) / 2f - Level, 0f);
             var wv = o.AddComponent<WaterVolume>();
             wv.m_waterSurface = _anySurface;
             wv.m_heightmap = null;
@@ -203,9 +203,9 @@ namespace TelmeVex.Tarn {
             wv.m_useGlobalWind = true;
             wv.m_surfaceOffset = 0f;
             // Mean depth over the rectangle's cells, the same at all four corners.
-            var h2 = n > 0 ? depthSum / n : 0f;
+            var meanDepth = n > 0 ? depthSum / n : 0f;
             Plugin.Tiles[wv] = new Plugin.Tile {
-                Volume = wv, Depth = new float[4] { h2, h2, h2, h2 }, Centre = o.transform.position,
+                Volume = wv, Depth = new float[4] { meanDepth, meanDepth, meanDepth, meanDepth }, Centre = o.transform.position,
                 Visual = false
             };
             WaterAccess.CollisionOnly.Add(wv);
@@ -214,7 +214,7 @@ namespace TelmeVex.Tarn {
             Rt.Boxes++;
         }
 
-        private void Finish() => Plugin.Log.LogInfo($"lake '{Rt.L.Name}' built at ({Rt.L.X:0}, {Rt.L.Z:0}): level {Level:0.00}, {Rt.WetCells * Step_ * Step_:0} m2 of water, "
+        private void Finish() => Plugin.Log.LogInfo($"lake '{Rt.L.Name}' built at ({Rt.L.X:0}, {Rt.L.Z:0}): level {Level:0.00}, {Rt.WetCells * CellSize * CellSize:0} m2 of water, "
                 + $"{Rt.VisualTiles} tile(s), {Rt.Boxes} box(es)");
 
         /// <summary>The mask as rectangles of cells, grown greedily from each unclaimed wet cell: first along its row,

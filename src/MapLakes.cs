@@ -46,13 +46,13 @@ namespace TelmeVex.Tarn
             var st = new Stack<int>();
             // (wx - px/2)/px + 0.5 reduces to wx/px, so this is floor(wx/px + half). With px 12
             // and half 1024, wx 30 maps to pixel 1026 and wx -1 to 1023.
-            Func<float, int> col = wx => Mathf.FloorToInt((wx - px / 2f) / px + half + 0.5f);
+            Func<float, int> pixel = wx => Mathf.FloorToInt((wx - px / 2f) / px + half + 0.5f);
             foreach (var lake in lakes)
             {
                 // Search box: the lake's extent plus two pixels.
-                int i0 = Mathf.Max(0, col(lake.MinZ) - 2), i1 = Mathf.Min(size - 1, col(lake.MaxZ) + 2);
+                int i0 = Mathf.Max(0, pixel(lake.MinZ) - 2), i1 = Mathf.Min(size - 1, pixel(lake.MaxZ) + 2);
                 // Rows (i) come from z and columns (j) from x, matching idx = i * size + j.
-                int j0 = Mathf.Max(0, col(lake.MinX) - 2), j1 = Mathf.Min(size - 1, col(lake.MaxX) + 2);
+                int j0 = Mathf.Max(0, pixel(lake.MinX) - 2), j1 = Mathf.Min(size - 1, pixel(lake.MaxX) + 2);
                 var seen = new HashSet<int>();
                 Action<int, int> visit = (i, j) =>
                 {
@@ -64,22 +64,21 @@ namespace TelmeVex.Tarn
                     seen.Add(idx); st.Push(idx);
                 };
                 // The point may not be water on the map either.
-                int ci = Mathf.Clamp(col(lake.Z), i0, i1), cj = Mathf.Clamp(col(lake.X), j0, j1), si = ci, sj2 = cj;
+                int ci = Mathf.Clamp(pixel(lake.Z), i0, i1), cj = Mathf.Clamp(pixel(lake.X), j0, j1), si = ci, sj = cj;
                 float best = float.MaxValue;
-                for (int dj = -2; dj <= 2; dj++)
-                    for (int di = -2; di <= 2; di++)
+                for (int di = -2; di <= 2; di++)
+                    for (int dj = -2; dj <= 2; dj++)
                     {
-                        int i = ci + dj, j = cj + di;
+                        int i = ci + di, j = cj + dj;
                         if (i < i0 || i > i1 || j < j0 || j > j1) continue;
                         float v = h[i * size + j].r;
-                        if (v < best) { best = v; si = i; sj2 = j; }
+                        if (v < best) { best = v; si = i; sj = j; }
                     }
                 // A lake with nothing near its point below its level is skipped and not counted in
                 // drawn.
                 if (!(best < lake.Level)) continue;   // nothing of it shows on the map
 
-                // visit captured the variable seen, not its value, so it uses this new set too.
-                seen = new HashSet<int>(); st.Push(si * size + sj2); seen.Add(si * size + sj2);
+                st.Push(si * size + sj); seen.Add(si * size + sj);
                 int n = 0;
                 while (st.Count > 0)
                 {
